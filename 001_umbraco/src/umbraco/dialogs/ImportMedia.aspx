@@ -1,0 +1,11 @@
+<%@ Page Language="C#" Inherits="GarriTro.Umbraco.MediaImporter.ImportMedia" %>
+<html>
+<body>
+    <form runat="server">
+        <asp:Label ID="instructionLabel" runat="server" Text="Tick the files to import as media, then press Import." />
+        <asp:Button ID="importButton" runat="server" Text="Import" OnClick="importButton_Click" />
+        <asp:TreeView ID="DirTreeView" runat="server" />
+        <asp:Button ID="importButton2" runat="server" Text="Import" OnClick="importButton_Click" />
+    </form>
+</body>
+</html>
