@@ -1,13 +1,16 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
 namespace MediaImporter.Tests
 {
-    // Jobs 1 and 2, which both parts do alike, through the served Media page and dialog
+    // Jobs 1 to 4, which both parts do alike, through the served Media page and dialog
     public abstract class ImporterTests
     {
         protected readonly Site site;
@@ -20,12 +23,26 @@ namespace MediaImporter.Tests
             Directory.CreateDirectory(site.ImportFolder);
         }
 
+        // The folder in /media/ that a part gives an imported file, beside its media item's id
+        protected abstract void AssertMediaFolder(string mediaId, string folder);
+
         protected string WriteFile(string name, string text)
         {
             string path = Path.Combine(site.ImportFolder, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        protected void DrawImage(string name, int width, int height)
+        {
+            using (Bitmap bitmap = new Bitmap(width, height))
+                bitmap.Save(Path.Combine(site.ImportFolder, name), name.EndsWith(".png") ? ImageFormat.Png : ImageFormat.Jpeg);
+        }
+
+        protected static XElement Child(XElement media, string name)
+        {
+            return media.Element("ul").Elements("li").FirstOrDefault(li => (string)li.Element("b") == name);
         }
 
         [Fact]
@@ -52,15 +69,94 @@ namespace MediaImporter.Tests
             Assert.EndsWith("importMedia/picture.png", nodes["photo.jpg"].Groups[1].Value);
         }
 
+        [Fact]
+        public void ImportsTickedFilesAsImageAndFile()
+        {
+            DrawImage("photo.png", 40, 30);
+            DrawImage("scan.jpeg", 20, 10);
+            WriteFile("notes.txt", "Some notes");
+            string result = site.Post("-1", new[] { "photo.png", "scan.jpeg", "notes.txt" });
+            Assert.Contains("Media file(s) imported successfully", result);
+            Assert.DoesNotContain("DirTreeView", result);
+            Assert.DoesNotContain("importButton", result);
+
+            Dictionary<string, string> photo = AssertImported("photo", "photo.png", "Image");
+            Assert.Equal("40", photo["umbracoWidth"]);
+            Assert.Equal("30", photo["umbracoHeight"]);
+            // jpeg stands first in the host's list of image types
+            AssertImported("scan", "scan.jpeg", "Image");
+            Assert.False(AssertImported("notes", "notes.txt", "File").ContainsKey("umbracoWidth"));
+        }
+
+        Dictionary<string, string> AssertImported(string name, string file, string type)
+        {
+            XElement media = site.MediaItem(name);
+            Dictionary<string, string> properties = Site.Properties(media);
+            Assert.Equal(type, properties["type"]);
+            Match path = Regex.Match(properties["umbracoFile"], "^/media/(\\d+)/" + Regex.Escape(file) + "$");
+            Assert.True(path.Success, properties["umbracoFile"]);
+            AssertMediaFolder((string)media.Attribute("id"), path.Groups[1].Value);
+            Assert.Equal(new FileInfo(site.Folder + path.Value).Length.ToString(), properties["umbracoBytes"]);
+            Assert.Equal(Path.GetExtension(file).TrimStart('.'), properties["umbracoExtension"]);
+            Assert.False(File.Exists(Path.Combine(site.ImportFolder, file)));
+            return properties;
+        }
+
+        [Fact]
+        public void LeavesAFileThatIsNoImage()
+        {
+            string broken = WriteFile("broken.png", "not an image");
+            Assert.Contains("Media file(s) imported successfully", site.Post("-1", new[] { "broken.png" }));
+            Assert.Null(site.MediaItem("broken"));
+            Assert.True(File.Exists(broken));
+            Assert.True(SpinWait.SpinUntil(() => site.Output.Contains("Error -1: Error importing media item"), 5000));
+        }
     }
 
     public class Part001Tests : ImporterTests, IClassFixture<Site001>
     {
         public Part001Tests(Site001 site) : base(site) { }
+
+        protected override void AssertMediaFolder(string mediaId, string folder)
+        {
+            Assert.Equal(mediaId, folder);
+        }
     }
 
+    // Part 002 also does job 5
     public class Part002Tests : ImporterTests, IClassFixture<Site002>
     {
         public Part002Tests(Site002 site) : base(site) { }
+
+        // 002 names the folder by the umbracoFile property's id, which is not the media item's
+        protected override void AssertMediaFolder(string mediaId, string folder)
+        {
+            Assert.NotEqual(mediaId, folder);
+        }
+
+        [Fact]
+        public void ImportsATickedRootAsFolderMediaNestedAsOnDisk()
+        {
+            WriteFile("album/song.txt", "la");
+            WriteFile("liner.txt", "notes");
+            Assert.Contains("Media file(s) imported successfully", site.Post("-1", new[] { "import" }));
+
+            XElement root = site.MediaItem("import");
+            Assert.Equal("-1", (string)root.Parent.Parent.Attribute("id"));
+            XElement album = Child(root, "album");
+            Assert.Equal("Folder", Site.Properties(album)["type"]);
+            Assert.NotNull(Child(album, "song"));
+            Assert.NotNull(Child(root, "liner"));
+            Assert.False(Directory.Exists(site.ImportFolder));
+        }
+
+        [Fact]
+        public void ClickingANodesTextTicksIt()
+        {
+            WriteFile("clicked.txt", "x");
+            Dictionary<string, Match> nodes = Site.TreeNodes(site.Post("-1", new string[0], "clicked.txt"));
+            Assert.True(nodes["clicked.txt"].Groups[3].Success);
+            Assert.False(nodes["import"].Groups[3].Success);
+        }
     }
 }

@@ -137,11 +137,11 @@ namespace GarriTro.Umbraco.MediaImporter
         {
             FileInfo filepath = new FileInfo(sourceFile);
             string name = Path.GetFileNameWithoutExtension(sourceFile);
-            String orgExt = Path.GetExtension(sourceFile);
+            String orgExt = Path.GetExtension(sourceFile).Replace(".", "");
             String imageTypes = umbraco.UmbracoSettings.ImageFileTypes;
             int parentId = int.Parse(Request.QueryString["id"]);
             MediaType selectedType = MediaType.GetByAlias("File");
-            if (imageTypes.IndexOf(orgExt) > 0)
+            if (imageTypes.IndexOf(orgExt) > -1)
             {
                 // It is an Image 
                 selectedType = MediaType.GetByAlias("Image");
@@ -182,7 +182,7 @@ namespace GarriTro.Umbraco.MediaImporter
                 return;
             }
 
-            Directory.CreateDirectory(Server.MapPath("~/media") + @"\" + m.Id);
+            Directory.CreateDirectory(Server.MapPath("~/media") + "/" + m.Id);
             MoveFile(sourceFile, m.Id);
 
             m.Save();

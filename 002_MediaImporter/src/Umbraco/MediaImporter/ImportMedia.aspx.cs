@@ -244,10 +244,11 @@ namespace GarriTro.Umbraco.MediaImporter
             {
                 media.delete();
                 Log.Add(LogTypes.Error, parentId, "Error importing media item : " + exp.Message);
+                return;
             }
 
             // create a "path" (<media>/<mediaid>/file)
-            DirectoryInfo dir = Directory.CreateDirectory(Server.MapPath("~/media") + @"\" + prop.Id);
+            DirectoryInfo dir = Directory.CreateDirectory(Server.MapPath("~/media") + "/" + prop.Id);
 
             this.MoveFile(sourceFile, prop.Id);
 
