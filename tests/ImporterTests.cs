@@ -123,7 +123,7 @@ namespace MediaImporter.Tests
         }
     }
 
-    // Part 002 also does job 5
+    // Part 002 also does jobs 5 and 6
     public class Part002Tests : ImporterTests, IClassFixture<Site002>
     {
         public Part002Tests(Site002 site) : base(site) { }
@@ -157,6 +157,24 @@ namespace MediaImporter.Tests
             Dictionary<string, Match> nodes = Site.TreeNodes(site.Post("-1", new string[0], "clicked.txt"));
             Assert.True(nodes["clicked.txt"].Groups[3].Success);
             Assert.False(nodes["import"].Groups[3].Success);
+        }
+
+        [Fact]
+        public void GivesAnImportedImageItsThumbnail()
+        {
+            DrawImage("wide.png", 300, 150);
+            WriteFile("plain.txt", "x");
+            site.Post("-1", new[] { "wide.png", "plain.txt" });
+
+            string image = site.Folder + Site.Properties(site.MediaItem("wide"))["umbracoFile"];
+            using (Image thumbnail = Image.FromFile(Path.Combine(Path.GetDirectoryName(image), "wide_thumb.jpg")))
+            {
+                Assert.Equal(ImageFormat.Jpeg, thumbnail.RawFormat);
+                // thumbnailMaxWidthHeight is 100 in the shipped settings
+                Assert.Equal(new Size(100, 50), thumbnail.Size);
+            }
+            string text = site.Folder + Site.Properties(site.MediaItem("plain"))["umbracoFile"];
+            Assert.Equal(new[] { text }, Directory.GetFiles(Path.GetDirectoryName(text)));
         }
     }
 }

@@ -252,6 +252,12 @@ namespace GarriTro.Umbraco.MediaImporter
 
             this.MoveFile(sourceFile, prop.Id);
 
+            // generate the thumbnail (<media>/<mediaid>/<name>_thumb.jpg) of an image
+            if (type.Alias == "Image")
+            {
+                this.GenerateThumbnail(prop.Value.ToString(), Server.MapPath(prop.Value.ToString()), ext, Path.Combine(dir.FullName, name + "_thumb.jpg"));
+            }
+
             // save the media item.
             media.Save();
         }
