@@ -16,6 +16,7 @@ cp $(find "$root/$part/src" -name ImportMedia.aspx) "$site/umbraco/dialogs/"
 cp $(find "$root/$part/src" -name importMedia.config) "$site/config/"
 cp $(find "$root/$part/src" -name '*.png') "$site/umbraco/images/importMedia/"
 cat > "$site/nginx.conf" <<CONF
+# the workers run as the user who started the site: only that user may write to the FastCGI socket
 user root;
 pid nginx.pid;
 events {}
