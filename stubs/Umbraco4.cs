@@ -1,9 +1,11 @@
 // Stand-in for the Umbraco 4 host's API, which no registry serves: the types and members that
 // the Media Importer calls, and what the stand-in site's Media page reads to draw the media.
-// Media live in memory for as long as the site runs; sign-in is not rebuilt.
+// Media live in memory for as long as the site runs; the one back-office user signs in with
+// ASP.NET's forms authentication (stubs/site/web.config).
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Web.Security;
 using umbraco.BusinessLogic;
 using umbraco.cms.businesslogic.property;
 using umbraco.interfaces;
@@ -61,9 +63,17 @@ namespace umbraco.BusinessLogic
 
 namespace umbraco.BasePages
 {
-    public class UmbracoEnsuredPage
+    // A back-office page: it answers only a signed-in user and sends anyone else to the sign-in page
+    public class UmbracoEnsuredPage : System.Web.UI.Page
     {
         private static readonly User user = new User();
+
+        protected override void OnInit(EventArgs e)
+        {
+            if (!User.Identity.IsAuthenticated)
+                Response.Redirect(FormsAuthentication.LoginUrl + "?ReturnUrl=" + Server.UrlEncode(Request.RawUrl));
+            base.OnInit(e);
+        }
 
         // The one back-office user
         public static User CurrentUser

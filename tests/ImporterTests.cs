@@ -67,6 +67,8 @@ namespace MediaImporter.Tests
             Assert.EndsWith("importMedia/folder.png", nodes["docs"].Groups[1].Value);
             Assert.EndsWith("importMedia/file.png", nodes["report.pdf"].Groups[1].Value);
             Assert.EndsWith("importMedia/picture.png", nodes["photo.jpg"].Groups[1].Value);
+            // one who has not signed in is sent to sign in
+            Assert.Empty(Site.TreeNodes(site.Dialog("dialogs/ImportMedia.aspx?id=-1", false)));
         }
 
         [Fact]
@@ -74,8 +76,10 @@ namespace MediaImporter.Tests
         {
             DrawImage("photo.png", 40, 30);
             DrawImage("scan.jpeg", 20, 10);
+            DrawImage("LOGO.PNG", 16, 8);
             WriteFile("notes.txt", "Some notes");
-            string result = site.Post("-1", new[] { "photo.png", "scan.jpeg", "notes.txt" });
+            WriteFile("README", "Read me");
+            string result = site.Post("-1", new[] { "photo.png", "scan.jpeg", "LOGO.PNG", "notes.txt", "README" });
             Assert.Contains("Media file(s) imported successfully", result);
             Assert.DoesNotContain("DirTreeView", result);
             Assert.DoesNotContain("importButton", result);
@@ -85,7 +89,9 @@ namespace MediaImporter.Tests
             Assert.Equal("30", photo["umbracoHeight"]);
             // jpeg stands first in the host's list of image types
             AssertImported("scan", "scan.jpeg", "Image");
+            Assert.Equal("16", AssertImported("LOGO", "LOGO.PNG", "Image")["umbracoWidth"]);
             Assert.False(AssertImported("notes", "notes.txt", "File").ContainsKey("umbracoWidth"));
+            AssertImported("README", "README", "File");
         }
 
         Dictionary<string, string> AssertImported(string name, string file, string type)
@@ -106,7 +112,7 @@ namespace MediaImporter.Tests
         public void LeavesAFileThatIsNoImage()
         {
             string broken = WriteFile("broken.png", "not an image");
-            Assert.Contains("Media file(s) imported successfully", site.Post("-1", new[] { "broken.png" }));
+            Assert.Contains("Error importing media file(s), see the log", site.Post("-1", new[] { "broken.png" }));
             Assert.Null(site.MediaItem("broken"));
             Assert.True(File.Exists(broken));
             Assert.True(SpinWait.SpinUntil(() => site.Output.Contains("Error -1: Error importing media item"), 5000));

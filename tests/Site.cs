@@ -16,14 +16,29 @@ using Xunit;
 
 namespace MediaImporter.Tests
 {
-    // One part's site, started with stubs/site/run.sh on a free loopback port and stopped when disposed
+    // One part's site, started with stubs/site/run.sh on a free loopback port, signed in to as the
+    // back-office user, and stopped when disposed
     public abstract class Site : IDisposable
     {
+        // A browser's session: it keeps the cookies that the site sets
+        class Session : WebClient
+        {
+            readonly CookieContainer cookies = new CookieContainer();
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
+                request.CookieContainer = cookies;
+                return request;
+            }
+        }
+
         static readonly Regex hiddenField = new Regex("<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\"");
         static readonly Regex treeNode = new Regex("<img src=\"([^\"]+)\"[^>]*></a></td><td[^>]*><input name=\"DirTreeView_cs_([\\d_]+)\" type=\"checkbox\"( checked=\"checked\")? /><a[^>]*>([^<]+)</a>");
 
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
+        readonly Session session = new Session();
         readonly string url;
 
         protected Site(string part)
@@ -47,9 +62,14 @@ namespace MediaImporter.Tests
             process.BeginErrorReadLine();
             for (DateTime end = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
             {
-                try { MediaPage(); return; }
+                try { MediaPage(); break; }
                 catch (WebException) when (DateTime.Now < end && !process.HasExited) { }
             }
+            NameValueCollection form = Form(Dialog("login.aspx"));
+            form["user"] = "admin";
+            form["password"] = Regex.Match(Output, "Sign in as admin, password (\\w+)").Groups[1].Value;
+            form["signIn"] = "Sign in";
+            session.UploadValues(url + "login.aspx?ReturnUrl=%2fumbraco%2fmedia.aspx", form);
         }
 
         // The site's folder in .site/, with import/ and media/
@@ -62,7 +82,7 @@ namespace MediaImporter.Tests
 
         public XDocument MediaPage()
         {
-            return XDocument.Parse(new WebClient().DownloadString(url + "media.aspx"));
+            return XDocument.Parse(session.DownloadString(url + "media.aspx"));
         }
 
         // The media item of this name on the Media page, or null
@@ -80,9 +100,19 @@ namespace MediaImporter.Tests
             return properties;
         }
 
-        public string Dialog(string relativeUrl)
+        // A page as the signed-in user gets it, or as one who has not signed in
+        public string Dialog(string relativeUrl, bool signedIn = true)
         {
-            return new WebClient().DownloadString(url + relativeUrl);
+            return (signedIn ? session : new WebClient()).DownloadString(url + relativeUrl);
+        }
+
+        // A page's hidden form fields, as a browser posts them back
+        static NameValueCollection Form(string page)
+        {
+            NameValueCollection form = new NameValueCollection();
+            foreach (Match field in hiddenField.Matches(page))
+                form[field.Groups[1].Value] = WebUtility.HtmlDecode(field.Groups[2].Value);
+            return form;
         }
 
         // The dialog's tree nodes by text: the index path, icon and tick of each
@@ -96,9 +126,7 @@ namespace MediaImporter.Tests
         public string Post(string nodeId, string[] ticked, string selected = null)
         {
             string dialog = Dialog("dialogs/ImportMedia.aspx?id=" + nodeId);
-            NameValueCollection form = new NameValueCollection();
-            foreach (Match field in hiddenField.Matches(dialog))
-                form[field.Groups[1].Value] = WebUtility.HtmlDecode(field.Groups[2].Value);
+            NameValueCollection form = Form(dialog);
             Dictionary<string, Match> nodes = TreeNodes(dialog);
             foreach (string text in ticked)
                 form["DirTreeView_cs_" + nodes[text].Groups[2].Value] = "on";
@@ -109,7 +137,7 @@ namespace MediaImporter.Tests
                 form["__EVENTTARGET"] = "DirTreeView";
                 form["__EVENTARGUMENT"] = "sel|" + nodes[selected].Groups[2].Value;
             }
-            return Encoding.UTF8.GetString(new WebClient().UploadValues(url + "dialogs/ImportMedia.aspx?id=" + nodeId, form));
+            return Encoding.UTF8.GetString(session.UploadValues(url + "dialogs/ImportMedia.aspx?id=" + nodeId, form));
         }
 
         public void Dispose()

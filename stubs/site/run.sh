@@ -12,6 +12,8 @@ rm -rf "$site"
 mkdir -p "$site/umbraco/dialogs" "$site/umbraco/images/importMedia" "$site/config" "$site/import" "$site/media"
 dotnet build "$root/$part" -c Release -o "$site/bin" -v q -nologo
 cp -r "$here/web.config" "$here/Global.asax" "$here/umbraco" "$site/"
+password=$(od -An -N9 -tx1 /dev/urandom | tr -d ' \n')
+sed -i "s/password=\"\"/password=\"$password\"/" "$site/web.config"
 cp $(find "$root/$part/src" -name ImportMedia.aspx) "$site/umbraco/dialogs/"
 cp $(find "$root/$part/src" -name importMedia.config) "$site/config/"
 cp $(find "$root/$part/src" -name '*.png') "$site/umbraco/images/importMedia/"
@@ -39,5 +41,6 @@ trap exit INT TERM
 fastcgi-mono-server4 --applications=/:"$site" --socket=unix --filename="$site/fastcgi.socket" &
 nginx -p "$site" -e stderr -c nginx.conf -g 'daemon off;' &
 echo "Media page: http://127.0.0.1:$port/umbraco/media.aspx"
+echo "Sign in as admin, password $password"
 echo "Import folder: $site/import/"
 wait

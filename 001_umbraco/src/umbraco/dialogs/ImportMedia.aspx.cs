@@ -14,7 +14,7 @@ using System.Drawing;
 
 namespace GarriTro.Umbraco.MediaImporter
 {
-    public class ImportMedia : System.Web.UI.Page
+    public class ImportMedia : UmbracoEnsuredPage
     {
         const string iconDir = "~/umbraco/images/importMedia/";
         const string iconFolder = "~/umbraco/images/importMedia/folder.png";
@@ -24,6 +24,7 @@ namespace GarriTro.Umbraco.MediaImporter
         protected Button importButton;
         protected TreeView DirTreeView;
         protected Button importButton2;
+        bool importFailed;
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -110,8 +111,8 @@ namespace GarriTro.Umbraco.MediaImporter
                 Import(node);                
             }
 
-            instructionLabel.CssClass = "success";
-            instructionLabel.Text = "Media file(s) imported successfully";
+            instructionLabel.CssClass = importFailed ? "error" : "success";
+            instructionLabel.Text = importFailed ? "Error importing media file(s), see the log" : "Media file(s) imported successfully";
             DirTreeView.Visible = false;
             importButton.Visible = false;
             importButton2.Visible = false;
@@ -137,11 +138,11 @@ namespace GarriTro.Umbraco.MediaImporter
         {
             FileInfo filepath = new FileInfo(sourceFile);
             string name = Path.GetFileNameWithoutExtension(sourceFile);
-            String orgExt = Path.GetExtension(sourceFile).Replace(".", "");
+            String orgExt = Path.GetExtension(sourceFile).Replace(".", "").ToLower();
             String imageTypes = umbraco.UmbracoSettings.ImageFileTypes;
             int parentId = int.Parse(Request.QueryString["id"]);
             MediaType selectedType = MediaType.GetByAlias("File");
-            if (imageTypes.IndexOf(orgExt) > -1)
+            if (new ArrayList(imageTypes.Split(',')).Contains(orgExt))
             {
                 // It is an Image 
                 selectedType = MediaType.GetByAlias("Image");
@@ -179,6 +180,7 @@ namespace GarriTro.Umbraco.MediaImporter
             {
                 m.delete();
                 umbraco.BusinessLogic.Log.Add(LogTypes.Error, parentId, "Error importing media item : " + ex.Message);
+                importFailed = true;
                 return;
             }
 

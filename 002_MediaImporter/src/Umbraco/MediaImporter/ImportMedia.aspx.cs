@@ -15,7 +15,7 @@ namespace GarriTro.Umbraco.MediaImporter
     using umbraco.cms.businesslogic.media;
     using umbraco.cms.businesslogic.property;
 
-    public class ImportMedia : System.Web.UI.Page
+    public class ImportMedia : UmbracoEnsuredPage
     {
         #region Onload/Init Etc.
 
@@ -144,8 +144,8 @@ namespace GarriTro.Umbraco.MediaImporter
                 Import(node);
             }
 
-            this.instructionLabel.CssClass = "success";
-            instructionLabel.Text = "Media file(s) imported successfully";
+            this.instructionLabel.CssClass = this.ImportFailed ? "error" : "success";
+            instructionLabel.Text = this.ImportFailed ? "Error importing media file(s), see the log" : "Media file(s) imported successfully";
             this.DirTreeView.Visible = false;
             this.importButton.Visible = false;
             this.importButton2.Visible = false;
@@ -189,7 +189,7 @@ namespace GarriTro.Umbraco.MediaImporter
 
             // get the file name and remove the extension
             string name = Path.GetFileNameWithoutExtension(sourceFile);
-            string ext = Path.GetExtension(sourceFile).TrimStart(new char[] { '.' });
+            string ext = Path.GetExtension(sourceFile).TrimStart(new char[] { '.' }).ToLower();
 
             string supportedExtensions = umbraco.UmbracoSettings.ImageFileTypes;
 
@@ -197,7 +197,7 @@ namespace GarriTro.Umbraco.MediaImporter
             int parentId = GetParent(parentPath);
 
             MediaType type = MediaType.GetByAlias("File");
-            if (supportedExtensions.IndexOf(ext) > -1)
+            if (new ArrayList(supportedExtensions.Split(new char[] { ',' })).Contains(ext))
             {
                 type = MediaType.GetByAlias("Image");
             }
@@ -244,6 +244,7 @@ namespace GarriTro.Umbraco.MediaImporter
             {
                 media.delete();
                 Log.Add(LogTypes.Error, parentId, "Error importing media item : " + exp.Message);
+                this.ImportFailed = true;
                 return;
             }
 
@@ -330,7 +331,6 @@ namespace GarriTro.Umbraco.MediaImporter
                     System.Drawing.Image sourceImg = System.Drawing.Image.FromStream(firstFileSm);
                     int firstWidth = sourceImg.Width;
                     int firstHeight = sourceImg.Height;
-                    firstFileSm.Close();
 
                     // Resize Logic 
                     float halfX = (float)firstWidth / thumbnailMaxWidthHeight;
@@ -364,6 +364,8 @@ namespace GarriTro.Umbraco.MediaImporter
                                 sourceImg.Width,
                                 sourceImg.Height,
                                 GraphicsUnit.Pixel);
+                    // the image reads from the stream until it has been drawn
+                    firstFileSm.Close();
 
 
                     // Save resized picture
@@ -412,6 +414,7 @@ namespace GarriTro.Umbraco.MediaImporter
 
         #region Properties
         private Dictionary<string, int> FolderMapping { get; set; }
+        private bool ImportFailed { get; set; }
         #endregion
     }
 }
