@@ -176,7 +176,7 @@ namespace GarriTro.Umbraco.MediaImporter
             {
                 string folderName = folder.Name;
                 MediaType folderType = MediaType.GetByAlias("Folder");
-                Media folderMedia = Media.MakeNew(folderName, folderType, (User)(UmbracoEnsuredPage.CurrentUser),
+                Media folderMedia = Media.MakeNew(folderName, folderType, UmbracoEnsuredPage.CurrentUser,
                     this.GetParent(parentPath));
                 this.FolderMapping.Add(folderPath, folderMedia.Id);
             }
@@ -203,7 +203,7 @@ namespace GarriTro.Umbraco.MediaImporter
             }
 
             // create the media item
-            Media media = umbraco.cms.businesslogic.media.Media.MakeNew(name, type, (User)(UmbracoEnsuredPage.CurrentUser), parentId);
+            Media media = Media.MakeNew(name, type, UmbracoEnsuredPage.CurrentUser, parentId);
 
             // get the "umbracoFile" property, assign the path of the uploaded file.
             Property prop = media.getProperty("umbracoFile");
