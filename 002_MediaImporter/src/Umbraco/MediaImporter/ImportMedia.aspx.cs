@@ -324,20 +324,20 @@ namespace GarriTro.Umbraco.MediaImporter
             if (!string.IsNullOrEmpty(sourceFile))
             {
 
-                using (FileStream firstFileSm = new FileStream(
+                using (FileStream sourceStream = new FileStream(
                         Server.MapPath(sourceFile), FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
 
-                    System.Drawing.Image sourceImg = System.Drawing.Image.FromStream(firstFileSm);
-                    int firstWidth = sourceImg.Width;
-                    int firstHeight = sourceImg.Height;
+                    System.Drawing.Image sourceImg = System.Drawing.Image.FromStream(sourceStream);
+                    int sourceWidth = sourceImg.Width;
+                    int sourceHeight = sourceImg.Height;
 
                     // Resize Logic 
-                    float halfX = (float)firstWidth / thumbnailMaxWidthHeight;
-                    float halfY = (float)firstHeight / thumbnailMaxWidthHeight;
-                    float half = Math.Max(halfX, halfY);
-                    int targetX = (int)Math.Round(firstWidth / half);
-                    int targetY = (int)Math.Round(firstHeight / half);
+                    float ratioX = (float)sourceWidth / thumbnailMaxWidthHeight;
+                    float ratioY = (float)sourceHeight / thumbnailMaxWidthHeight;
+                    float ratio = Math.Max(ratioX, ratioY);
+                    int targetX = (int)Math.Round(sourceWidth / ratio);
+                    int targetY = (int)Math.Round(sourceHeight / ratio);
 
                     // Ensure we don't end up with zero..
                     if (targetX == 0)
@@ -355,17 +355,17 @@ namespace GarriTro.Umbraco.MediaImporter
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
 
-                    Rectangle sourceRec = new Rectangle(0, 0, targetX, targetY);
+                    Rectangle targetRec = new Rectangle(0, 0, targetX, targetY);
                     // Copy the new image section
                     g.DrawImage(sourceImg,
-                                sourceRec,
+                                targetRec,
                                 0,
                                 0,
                                 sourceImg.Width,
                                 sourceImg.Height,
                                 GraphicsUnit.Pixel);
                     // the image reads from the stream until it has been drawn
-                    firstFileSm.Close();
+                    sourceStream.Close();
 
 
                     // Save resized picture
