@@ -22,8 +22,8 @@ namespace GarriTro.Umbraco.MediaImporter
             {
                 if (node.Menu != null && node.NodeType.ToLower() == "media")
                 {
-                    int indexMostlikely = node.Menu.FindIndex(predicate) + 1;
-                    node.Menu.Insert(indexMostlikely, ImportMediaAction.Instance);
+                    int index = node.Menu.FindIndex(predicate) + 1;
+                    node.Menu.Insert(index, ImportMediaAction.Instance);
                 }
             }
             catch (Exception ex)

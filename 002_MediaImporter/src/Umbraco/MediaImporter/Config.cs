@@ -29,11 +29,11 @@ namespace GarriTro.Umbraco.MediaImporter
         {
             get
             {
-                int x = 100;
+                int maxWidthHeight = 100;
                 XmlNode node = xmlConfigDoc.SelectSingleNode("/images");
                 if (node != null)
-                    int.TryParse(node.Attributes["thumbnailMaxWidthHeight"].InnerText, out x);
-                return x;
+                    int.TryParse(node.Attributes["thumbnailMaxWidthHeight"].InnerText, out maxWidthHeight);
+                return maxWidthHeight;
             }
         }
 

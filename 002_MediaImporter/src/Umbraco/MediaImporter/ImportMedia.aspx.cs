@@ -90,23 +90,23 @@ namespace GarriTro.Umbraco.MediaImporter
 
         private void GetDirectories(DirectoryInfo[] subDirs, TreeNode Parent)
         {
-            TreeNode aNode;
+            TreeNode dirNode;
             foreach (DirectoryInfo subDir in subDirs)
             {
-                aNode = new TreeNode(subDir.Name, subDir.FullName);
-                aNode.Value = subDir.FullName;
-                aNode.ImageUrl = iconFolder;
-                aNode.Expanded = false;
-                aNode.ShowCheckBox = true;
+                dirNode = new TreeNode(subDir.Name, subDir.FullName);
+                dirNode.Value = subDir.FullName;
+                dirNode.ImageUrl = iconFolder;
+                dirNode.Expanded = false;
+                dirNode.ShowCheckBox = true;
 
-                this.GetFiles(subDir, aNode);
+                this.GetFiles(subDir, dirNode);
 
-                Parent.ChildNodes.Add(aNode);
+                Parent.ChildNodes.Add(dirNode);
 
                 DirectoryInfo[] subSubDirs = subDir.GetDirectories();
                 if (subSubDirs.Length != 0)
                 {
-                    this.GetDirectories(subSubDirs, aNode);
+                    this.GetDirectories(subSubDirs, dirNode);
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace GarriTro.Umbraco.MediaImporter
             }
         }
 
-        #region Covert folder/file structure to umbraco
+        #region Convert folder/file structure to umbraco
         private void ImportFolder(string folderPath, string parentPath)
         {
             DirectoryInfo folder = new DirectoryInfo(folderPath);
