@@ -155,8 +155,7 @@ namespace GarriTro.Umbraco.MediaImporter
         {
             TreeNode fileNode;
 
-            FileInfo[] fileNames = Dir.GetFiles();
-            foreach (FileInfo fi in fileNames)
+            foreach (FileInfo fi in Dir.GetFiles())
             {
                 fileNode = new TreeNode(fi.Name, fi.FullName);
                 fileNode.ImageUrl = GetFileIcon(fi.Extension);
