@@ -37,21 +37,21 @@ namespace GarriTro.Umbraco.MediaImporter
         private void PopulateTreeView()
         {
             TreeNode treeNode;
-            DirectoryInfo relPath;
+            DirectoryInfo dirInfo;
 
             foreach (string folder in Config.GetImportFolders())
             {
-                relPath = new DirectoryInfo(Server.MapPath(folder));
-                if (relPath.Exists)
+                dirInfo = new DirectoryInfo(Server.MapPath(folder));
+                if (dirInfo.Exists)
                 {
-                    treeNode = new TreeNode(relPath.Name);
-                    treeNode.Value = relPath.FullName;
+                    treeNode = new TreeNode(dirInfo.Name);
+                    treeNode.Value = dirInfo.FullName;
                     treeNode.ImageUrl = iconFolder;
                     treeNode.Expanded = false;
                     treeNode.ShowCheckBox = true;
 
-                    GetDirectories(relPath.GetDirectories(), treeNode);
-                    GetFiles(relPath, treeNode);
+                    GetDirectories(dirInfo.GetDirectories(), treeNode);
+                    GetFiles(dirInfo, treeNode);
 
                     DirTreeView.Nodes.Add(treeNode);
                 }
@@ -136,7 +136,7 @@ namespace GarriTro.Umbraco.MediaImporter
 
         private void ImportFile(string sourceFile)
         {
-            FileInfo filepath = new FileInfo(sourceFile);
+            FileInfo fileInfo = new FileInfo(sourceFile);
             string name = Path.GetFileNameWithoutExtension(sourceFile);
             String orgExt = Path.GetExtension(sourceFile).Replace(".", "").ToLower();
             String imageTypes = umbraco.UmbracoSettings.ImageFileTypes;
@@ -151,7 +151,7 @@ namespace GarriTro.Umbraco.MediaImporter
             try
             {
                 m.getProperty("umbracoFile").Value = string.Format("/media/{0}/{1}", m.Id, Path.GetFileName(sourceFile));
-                m.getProperty("umbracoBytes").Value = filepath.Length;
+                m.getProperty("umbracoBytes").Value = fileInfo.Length;
                 m.getProperty("umbracoExtension").Value = Path.GetExtension(sourceFile).Replace(".", "");
 
 
