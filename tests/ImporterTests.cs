@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MediaImporter.Tests
 {
-    // Jobs 1 to 4, which both parts do alike, through the served Media page and dialog
+    // The menu, dialog, import and failed import, which both parts do alike, through the served Media page and dialog
     public abstract class ImporterTests
     {
         protected readonly Site site;
@@ -129,7 +129,7 @@ namespace MediaImporter.Tests
         }
     }
 
-    // Part 002 also does jobs 5 and 6
+    // Part 002 also imports folders and makes thumbnails
     public class Part002Tests : ImporterTests, IClassFixture<Site002>
     {
         public Part002Tests(Site002 site) : base(site) { }
